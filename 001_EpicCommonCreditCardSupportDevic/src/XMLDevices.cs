@@ -1359,7 +1359,7 @@ namespace Epic.Common.CreditCardSupport.Devices.XML
             {
                 var objectHandle =
                     System.Activator.CreateInstanceFrom(
-                        System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + @"\" + assemblyFile,
+                        System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), assemblyFile),
                         typeName);
 
                 return objectHandle.Unwrap();

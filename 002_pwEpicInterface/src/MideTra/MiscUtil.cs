@@ -24,12 +24,12 @@ namespace MideTra
             BEL = '\x07',
             BS = '\x08',
             HT = '\x09',
-            LF = '\x10',
-            VT = '\x0a',
-            FF = '\x0B',
-            CR = '\x0C',
-            SO = '\x0D',
-            SI = '\x0E',
+            LF = '\x0A',
+            VT = '\x0B',
+            FF = '\x0C',
+            CR = '\x0D',
+            SO = '\x0E',
+            SI = '\x0F',
             DLE = '\x10',
             DC1 = '\x11',
             DC2 = '\x12',
@@ -45,7 +45,7 @@ namespace MideTra
             FS = '\x1C',
             GS = '\x1D',
             RS = '\x1E',
-            US = '\x20',
+            US = '\x1F',
             DEL = '\x7F';
 
             public static char CalculateLRC(string input)
@@ -69,7 +69,7 @@ namespace MideTra
                         count++;
                     }
                 }
-                return inputByte;
+                return count % 2 == 1 ? inputByte | 0x80 : inputByte;
             }
         }
 

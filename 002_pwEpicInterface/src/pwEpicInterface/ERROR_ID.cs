@@ -98,6 +98,7 @@ namespace pwEpicInterface
         public static int PW_ERROR_EMVMODE = 340;
         public static int PW_ERROR_POST_TRANS = 401;
         public static int PW_ERROR_PARSE_RESPONSE = 402;
+        public static int PW_ERROR_TRANSACTION_UNKNOWN = 403;
         public static int PW_ERROR_VCCOM = 501;
 
     }

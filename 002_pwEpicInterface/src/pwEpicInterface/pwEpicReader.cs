@@ -264,6 +264,7 @@ namespace pwEpicInterface
                         pwSREDKey sredkey = new pwSREDKey();
                         sredkey.ResultHandler += HandelKeypadResponse;
                         tcs = new TaskCompletionSource<bool>();
+                        sredkey.StartEntry();
                         await tcs.Task;
                         AddDebugMessage("Keypad Response: \r\n" + readerResponse);
                     }
