@@ -50,6 +50,7 @@ namespace pwEpicInterface.Tests
         [InlineData("1800000000000002", "Discover")]
         [InlineData("2131000000000008", "Discover")]
         [InlineData("2221000000000009", "MasterCard")]
+        [InlineData("2720990000000007", "MasterCard")]
         [InlineData("378282246310005", "AmericanExpress")]
         [InlineData("30569309025904", "DinersClub")]
         [InlineData("3530111333300000", "Discover")]

@@ -74,6 +74,7 @@ namespace pwEpicInterface.Tests
             Assert.Equal("VISA", MiscUtil.CreditCard.GetPaymentMediaFromTrackData(track));
             Assert.Equal("2812", MiscUtil.CreditCard.GetExpFromTrackDataYYMM(track));
             Assert.Equal("1228", MiscUtil.CreditCard.GetExpFromTrackDataMMYY(track));
+            Assert.Equal("1228", MiscUtil.CreditCard.GetExpFromTrackData(track));
             Assert.Equal("101", MiscUtil.CreditCard.GetServiceCodeFromTrackData(track));
         }
 
@@ -112,6 +113,9 @@ namespace pwEpicInterface.Tests
             try
             {
                 Assert.Equal(12.34m, MiscUtil.Currency.TrimAndConvert(12.349m));
+                Assert.Equal(1234.56m, MiscUtil.Currency.TrimAndConvert(1234.567m));
+                Assert.Equal(-1.23m, MiscUtil.Currency.TrimAndConvert(-1.239m));
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
                 Assert.Equal(1234.56m, MiscUtil.Currency.TrimAndConvert(1234.567m));
             }
             finally
@@ -179,6 +183,8 @@ namespace pwEpicInterface.Tests
             Assert.Equal("<a>\n  <b>1</b>\n  <c></c>\n</a>", MiscUtil.Xml.FormatXml("<a><b>1</b><c></c></a>", false).Replace("\r", ""));
             Assert.Equal("<a>\n  <b>1</b>\n</a>", MiscUtil.Xml.FormatXml("<a><b>1</b><c></c></a>", true).Replace("\r", ""));
             Assert.Equal("<a><b>", MiscUtil.Xml.FormatXml("<a><b>", false));
+            Assert.Equal("<a>\n  <b>A&amp;B &lt;1&gt;</b>\n</a>", MiscUtil.Xml.FormatXml("<a><b>A&amp;B &lt;1&gt;</b></a>", false).Replace("\r", ""));
+            Assert.Equal("<a>\n  <b>A&amp;B &lt;1&gt;</b>\n</a>", MiscUtil.Xml.FormatXml("<a><b>A&amp;B &lt;1&gt;</b><c></c></a>", true).Replace("\r", ""));
         }
 
         [Theory]

@@ -24,7 +24,12 @@ namespace pwEpicInterface.Tests
             return Process(card, new TransactionRequest { TransactionType = type }, fields);
         }
 
-        public static async Task<TransactionResponse> Process(string card, TransactionRequest request, params string[] fields)
+        public static Task<TransactionResponse> Process(string card, TransactionRequest request, params string[] fields)
+        {
+            return Process(XMLDeviceFactory.GetDevice("pwEpicInterface.dll", "pwEpicInterface.pwEpicReader"), card, request, fields);
+        }
+
+        public static async Task<TransactionResponse> Process(IEpicXMLDevice device, string card, TransactionRequest request, params string[] fields)
         {
             Environment.SetEnvironmentVariable("PW_CARD", card);
             request.MessageId = 21;
@@ -39,7 +44,6 @@ namespace pwEpicInterface.Tests
             }
             for (int i = 0; i < fields.Length; i += 2)
                 request.Configuration.CustomFields.Add(new CustomField(fields[i], fields[i + 1]));
-            var device = XMLDeviceFactory.GetDevice("pwEpicInterface.dll", "pwEpicInterface.pwEpicReader");
             return TransactionResponse.FromXML(await device.ProcessTransactionAsync(request.ToXML()));
         }
 
@@ -136,9 +140,11 @@ namespace pwEpicInterface.Tests
         }
 
         [Fact]
-        public async Task InvalidEmvModeIsAnError()
+        public async Task InvalidEmvModeIsAnErrorEvenAfterAKeypadCharge()
         {
-            var response = await Process(GoodCard, "Charge", "PW_EMV_MODE", "9");
+            var device = XMLDeviceFactory.GetDevice("pwEpicInterface.dll", "pwEpicInterface.pwEpicReader");
+            Assert.Equal("Accept", (await Process(device, GoodCard, new TransactionRequest { TransactionType = "Charge" })).Result);
+            var response = await Process(device, GoodCard, new TransactionRequest { TransactionType = "Charge" }, "PW_EMV_MODE", "9");
             Assert.Equal("Error", response.Result);
             Assert.Equal("[INVALID PW_EMV_MODE]", response.ErrorMessage);
             Assert.Equal(501, response.ErrorCode);

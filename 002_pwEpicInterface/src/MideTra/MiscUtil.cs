@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Globalization;
 using System.Linq;
 using System.Xml;
 using System.Collections.Generic;
@@ -262,7 +263,7 @@ namespace MideTra
                 int track2_idx = trackData.LastIndexOf("=");
                 if (track2_idx > -1)
                 {
-                    return trackData.Substring(track2_idx + 1, 4);
+                    return trackData.Substring(track2_idx + 3, 2) + trackData.Substring(track2_idx + 1, 2);
                 }
                 int track1_idx = trackData.LastIndexOf('^');
                 if (track1_idx <= -1)
@@ -344,7 +345,7 @@ namespace MideTra
             public static decimal TrimAndConvert(decimal input)
             {
                 input = Math.Truncate(100 * input) / 100;
-                return Convert.ToDecimal(string.Format("{0:C}", input).Replace("$", ""));
+                return decimal.Parse(string.Format("{0:C}", input), NumberStyles.Currency);
             }
 
         }
@@ -474,9 +475,7 @@ namespace MideTra
                     }
                     else
                     {
-                        outXml = new XText(XDocument.Parse(fullXml).ToString()).ToString();
-                        outXml = outXml.Replace("&lt;", "<");
-                        outXml = outXml.Replace("&gt;", ">");
+                        outXml = XDocument.Parse(fullXml).ToString();
                     }
                     return outXml;
                 }
@@ -493,7 +492,7 @@ namespace MideTra
                     {
                         doc = XDocument.Parse(fullXml);
                     }
-                    return new XText(doc.ToString()).ToString().Replace("&lt;", "<").Replace("&gt;", ">");
+                    return doc.ToString();
                 }
                 catch { return fullXml; }
             }

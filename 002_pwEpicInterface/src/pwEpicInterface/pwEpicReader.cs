@@ -98,6 +98,7 @@ namespace pwEpicInterface
 
             pwData.Amount = request.Amount.ToString("F2");
             EMVMode = GetEpicCustomFieldValue(xmlRequest, "PW_EMV_MODE");
+            UseVcCom = UseOnDemand = UseKeyPad = false;
             if (EMVMode == "" || EMVMode == "1")
                 UseVcCom = true;
             else if (EMVMode == "0" || EMVMode == "2")
@@ -564,7 +565,7 @@ namespace pwEpicInterface
                         break;
                     case '2':
                         if (card[1] == '1' && card[2] == '3' && card[3] == '1') return "Discover";
-                        if (card[1] == '2') return "MasterCard";
+                        if (card[1] >= '2' && card[1] <= '7') return "MasterCard";
                         break;
                     case '3':
                         if (card[1] == '4' || card[1] == '7') return "AmericanExpress";
