@@ -56,7 +56,7 @@ namespace pwEpicInterface
         public string PWUniqID { get; set; }
 
         public string Res_AuthCode { get; set; }
-        public string Res_InvoiceNubmer { get; set; }
+        public string Res_InvoiceNumber { get; set; }
         public string Res_ResponseText { get; set; }
         public string Res_ResultStatus { get; set; }
         public string Res_Token { get; set; }
@@ -136,7 +136,7 @@ namespace pwEpicInterface
             this.PWUniqID = "";
             this.Res_AuthCode = "";
             this.Res_ResponseText = "";
-            this.Res_InvoiceNubmer = "";
+            this.Res_InvoiceNumber = "";
             this.Res_ResultStatus = "";
             this.Res_Token = "";
             this.APP = "";

@@ -70,10 +70,10 @@ namespace pwEpicInterface
         public static int PW_ERROR_CARDREADER_GENERAL = 300;
         public static int PW_ERROR_SET_PARAM = 301;
         public static int PW_ERROR_SET_AMT = 302;
-        public static int PW_ERROR_CRADREAD = 303;  // general
-        public static int PW_ERROR_CRADREAD_CANCELLED = 304;  // 0B, user cancellation
-        public static int PW_ERROR_CRADREAD_DECLINED = 305; // 15
-        public static int PW_ERROR_CRADREAD_OTHER = 306;
+        public static int PW_ERROR_CARDREAD = 303;  // general
+        public static int PW_ERROR_CARDREAD_CANCELLED = 304;  // 0B, user cancellation
+        public static int PW_ERROR_CARDREAD_DECLINED = 305; // 15
+        public static int PW_ERROR_CARDREAD_OTHER = 306;
         public static int PW_ERROR_EMPTY_CARDDATA = 307;
         public static int PW_ERROR_TRACK_NOT_VALID = 308; 
         public static int PW_ERROR_CARD_EXPIRED = 309;

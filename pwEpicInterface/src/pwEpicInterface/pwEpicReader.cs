@@ -37,19 +37,19 @@ namespace pwEpicInterface
             isDebug = GetEpicCustomFieldValue(xmlRequest, "PW_DEBUG") == "1" ? true : false;
             isSuperDebug = GetEpicCustomFieldValue(xmlRequest, "PW_SUPERDEBUG") == "1" ? true : false;
             EMVMode = GetEpicCustomFieldValue(xmlRequest, "PW_EMV_MODE");
-            xmlRequest = FilterMGC(xmlRequest);
+            xmlRequest = RemoveSuperDebugField(xmlRequest);
             InitializeResponse response = new InitializeResponse();
             InitializeRequest request = InitializeRequest.FromXML(xmlRequest);
             MessageID = request.MessageId;
             response.MessageId = MessageID;
             string ErrMsg = ""; ;
-            bool reponseFlg = true;
+            bool responseFlg = true;
             try
             {
                 ErrMsg = "";
                 if (ErrMsg.Contains("ERROR"))
                 {
-                    reponseFlg = false;
+                    responseFlg = false;
                 }
                 else
                 {
@@ -57,7 +57,7 @@ namespace pwEpicInterface
                         ErrMsg = "";
                 }
                 response.MessageId = request.MessageId;
-                response.Success = reponseFlg;
+                response.Success = responseFlg;
                 response.ErrorMessage = ErrMsg;
                 response.Capabilities.KeyedCardEntry = true;
                 response.Capabilities.PINEntry = true;
@@ -77,7 +77,7 @@ namespace pwEpicInterface
         }
         async Task<string> IEpicXMLDevice.ProcessTransactionAsync(string xmlRequest)
         {
-            xmlRequest = FilterMGC(xmlRequest);
+            xmlRequest = RemoveSuperDebugField(xmlRequest);
             response = new TransactionResponse();
             request = TransactionRequest.FromXML(xmlRequest);
             response.MessageId = request.MessageId;
@@ -161,22 +161,22 @@ namespace pwEpicInterface
                     readerParameter += AppendReaderParameterXML("ENTRYTIMEOUT", "120", true);
                     readerParameter += AppendReaderParameterXML("ALLOWZIP", "0", true);
 
-                    pwData.Res_InvoiceNubmer = GetEpicCustomFieldValue(xmlRequest, "e_ordernumber");
-                    if (pwData.Res_InvoiceNubmer.IsNullOrEmpty())
+                    pwData.Res_InvoiceNumber = GetEpicCustomFieldValue(xmlRequest, "e_ordernumber");
+                    if (pwData.Res_InvoiceNumber.IsNullOrEmpty())
                     {
                         Random r1 = new Random();
-                        pwData.Res_InvoiceNubmer = DateTime.Now.ToString("yyMMddHHmmssfff") + r1.Next(0, 99).ToString().PadLeft(2, '0');
+                        pwData.Res_InvoiceNumber = DateTime.Now.ToString("yyMMddHHmmssfff") + r1.Next(0, 99).ToString().PadLeft(2, '0');
                     }
-                    readerParameter += AppendReaderParameterXML("INVOICE", pwData.Res_InvoiceNubmer, true);
-                    string mydate = "";
+                    readerParameter += AppendReaderParameterXML("INVOICE", pwData.Res_InvoiceNumber, true);
+                    string traceNumber = "";
                     try
                     {
                         Random r2 = new Random();
                         DateTime d = DateTime.Now;
-                        string s = d.ToString("yy") + d.DayOfYear.ToString().PadLeft(3, '0');
-                        string myString = d.ToString("HHmmssfff") + r2.Next(0, 999).ToString().PadLeft(3, '0');
-                        mydate = s + myString;
-                        readerParameter += AppendReaderParameterXML("PWTRACE", mydate, false);
+                        string yearAndDay = d.ToString("yy") + d.DayOfYear.ToString().PadLeft(3, '0');
+                        string timeAndRandom = d.ToString("HHmmssfff") + r2.Next(0, 999).ToString().PadLeft(3, '0');
+                        traceNumber = yearAndDay + timeAndRandom;
+                        readerParameter += AppendReaderParameterXML("PWTRACE", traceNumber, false);
                     }
                     catch { }
                     pwData.APP = GetEpicCustomFieldValue(xmlRequest, "APP");
@@ -217,9 +217,9 @@ namespace pwEpicInterface
                     readerParameter += AppendReaderParameterXML("e_email", pwData.e_email, false);
                     pwData.e_phone = GetEpicCustomFieldValue(xmlRequest, "e_phone");
                     readerParameter += AppendReaderParameterXML("e_phone", pwData.e_phone, false);
-                    string storeoken = "0";
-                    if (isTokenRequest == true) storeoken = "1";
-                    readerParameter += AppendReaderParameterXML("e_requesttoken", storeoken, false);
+                    string storeToken = "0";
+                    if (isTokenRequest == true) storeToken = "1";
+                    readerParameter += AppendReaderParameterXML("e_requesttoken", storeToken, false);
 
                     // Optional Fields
                     pwData.CUSTOMERNAME = pwData.PATNAME;
@@ -263,7 +263,7 @@ namespace pwEpicInterface
                     else if (UseKeyPad == true)
                     {
                         pwSREDKey sredkey = new pwSREDKey();
-                        sredkey.ResultHandler += HandelKeypadResponse;
+                        sredkey.ResultHandler += HandleKeypadResponse;
                         tcs = new TaskCompletionSource<bool>();
                         sredkey.StartEntry();
                         await tcs.Task;
@@ -295,7 +295,7 @@ namespace pwEpicInterface
                 return response.ToXML();
             }
         }
-        private void HandelKeypadResponse(string msg)
+        private void HandleKeypadResponse(string msg)
         {
             try
             {
@@ -706,7 +706,7 @@ namespace pwEpicInterface
         {
             AddDebugMessage("\r\n**InitReq**\r\n" + MaskSecrets(request.ToXML()) + "\r\n**InitRes**\r\n" + response.ToXML() + "\r\n**End**\r\n");
         }
-        private string FilterMGC(string inStr)
+        private string RemoveSuperDebugField(string inStr)
         {
             inStr = inStr.Replace("<Name>PW_SUPERDEBUG</Name><Value>1</Value>", "").Replace("<Name>PW_SUPERDEBUG</Name><Value>0</Value>", "");
             return inStr;
