@@ -55,7 +55,7 @@ namespace MideTra
                 byte lrc = 0;
                 for (int i = 0; i < input_array.Length; i++)
                 {
-                    lrc ^= (byte)input_array[i];
+                    lrc ^= input_array[i];
                 }
                 return System.Convert.ToChar(lrc);
             }

@@ -42,7 +42,7 @@ namespace pwEpicInterface
             InitializeRequest request = InitializeRequest.FromXML(xmlRequest);
             MessageID = request.MessageId;
             response.MessageId = MessageID;
-            string ErrMsg = ""; ;
+            string ErrMsg = "";
             bool responseFlg = true;
             try
             {
@@ -279,7 +279,7 @@ namespace pwEpicInterface
                     response.MessageId = request.MessageId;
                     response.Result = "Error";
                     response.ErrorMessage = "[FAILED PROCESS TRANS][" + (UseVcCom ? "VCCOM" : UseOnDemand ? "OnDemand" : "KeyPad") + "][" + e.Message + "]";
-                    if (response.ErrorCode == 0) response.ErrorCode = (UseVcCom ? (long)ERROR_ID.PW_ERROR_VCCOM : UseOnDemand ? (long)ERROR_ID.PW_ERROR_CARDREADER_GENERAL : (long)ERROR_ID.PW_ERROR_KEYPAD_GENERAL);
+                    if (response.ErrorCode == 0) response.ErrorCode = (UseVcCom ? ERROR_ID.PW_ERROR_VCCOM : UseOnDemand ? ERROR_ID.PW_ERROR_CARDREADER_GENERAL : ERROR_ID.PW_ERROR_KEYPAD_GENERAL);
                     writeReqRes(request, response);
                     return response.ToXML();
                 }
@@ -289,7 +289,7 @@ namespace pwEpicInterface
                 response.MessageId = request.MessageId;
                 response.Result = "Error";
                 response.ErrorMessage = "[INVALID PW_EMV_MODE]";
-                if (response.ErrorCode == 0) response.ErrorCode = (long)ERROR_ID.PW_ERROR_VCCOM;
+                if (response.ErrorCode == 0) response.ErrorCode = ERROR_ID.PW_ERROR_VCCOM;
                 writeReqRes(request, response);
                 await Task.Delay(300).ConfigureAwait(false);
                 return response.ToXML();
@@ -412,7 +412,7 @@ namespace pwEpicInterface
                 pwData.Res_ResultStatus = GetValuePair(postResponse, "e_status", '\n');
                 pwData.PWUniqID = GetValuePair(postResponse, "e_transactionid", '\n');
                 pwData.Res_AuthCode = GetValuePair(postResponse, "e_authcode", '\n');
-                pwData.Res_ResponseText = GetValuePair(postResponse, "e_message", '\n'); ;
+                pwData.Res_ResponseText = GetValuePair(postResponse, "e_message", '\n');
                 pwData.Res_Token = GetValuePair(postResponse, "e_token", '\n');
                 pwData.PW_isDebit = GetValuePair(postResponse, "ISDEBIT", '\n') == "1" ? true : false;
                 pwData.e_name = GetValuePair(postResponse, "e_name", '\n');
@@ -471,8 +471,7 @@ namespace pwEpicInterface
                         response.Token = pwData.Res_Token;
                         response.TransactionId = pwData.PWUniqID;
                         response.IsEMVTransaction = pwData.PW_isEMV;
-                        DateTime now1 = DateTime.Now.ToUniversalTime();
-                        response.TransactionDateTimeUTC = now1.ToString("o"); // UTC
+                        response.TransactionDateTimeUTC = DateTime.Now.ToUniversalTime().ToString("o"); // UTC
                         break;
                     case 2:
                         response.MessageId = request.MessageId;
@@ -480,19 +479,17 @@ namespace pwEpicInterface
                         response.DeclineType = pwData.Res_ResultStatus;
                         response.ErrorMessage = pwData.Res_ResponseText;
                         response.IsEMVTransaction = pwData.PW_isEMV;
-                        DateTime now2 = DateTime.Now.ToUniversalTime();
-                        response.TransactionDateTimeUTC = now2.ToString("o"); // UTC
+                        response.TransactionDateTimeUTC = DateTime.Now.ToUniversalTime().ToString("o"); // UTC
                         response.CardholderName = pwData.e_name;
                         break;
                     default:
                         response.MessageId = request.MessageId;
                         response.Result = "Error";
-                        if (response.ErrorCode == 0) response.ErrorCode = (pwData.PW_isKeyPad ? (long)ERROR_ID.PW_ERROR_KEYPAD_GENERAL : (long)ERROR_ID.PW_ERROR_TRANSACTION_UNKNOWN);
+                        if (response.ErrorCode == 0) response.ErrorCode = (pwData.PW_isKeyPad ? ERROR_ID.PW_ERROR_KEYPAD_GENERAL : ERROR_ID.PW_ERROR_TRANSACTION_UNKNOWN);
                         response.ErrorMessage = pwData.Res_ResponseText;
                         response.DeviceErrorCode = response.ErrorCode;
                         response.IsEMVTransaction = pwData.PW_isEMV;
-                        DateTime now3 = DateTime.Now.ToUniversalTime();
-                        response.TransactionDateTimeUTC = now3.ToString("o"); // UTC
+                        response.TransactionDateTimeUTC = DateTime.Now.ToUniversalTime().ToString("o"); // UTC
                         response.CardholderName = pwData.e_name;
                         break;
                 }
@@ -501,7 +498,7 @@ namespace pwEpicInterface
             {
                 response.Result = "Error";
                 response.ErrorMessage = " [Exception] [Error parsing response: " + e.Message + "] ";
-                response.ErrorCode = (long)ERROR_ID.PW_ERROR_PARSE_RESPONSE;
+                response.ErrorCode = ERROR_ID.PW_ERROR_PARSE_RESPONSE;
                 writeReqRes(request, response);
             }
             return postResponse;
@@ -656,9 +653,8 @@ namespace pwEpicInterface
             
             if (isSuperDebug)
             {
-                string datain = msgStr.ToString();
                 string dataOut = "";
-                List<string> result = Encryption.SplitByLength(datain, 117).ToList();
+                List<string> result = Encryption.SplitByLength(msgStr, 117).ToList();
                 for (int i = 0; i < result.Count; i++)
                 {
                     dataOut += Encryption.RsaEncrypt(result[i], 25);
