@@ -255,22 +255,7 @@ namespace MideTra
             public static string GetExpFromTrackData(string trackData)
             {
                 // get the expiration date from track 1 or track 2 data
-                if (string.IsNullOrWhiteSpace(trackData))
-                {
-                    return "";
-                }
-
-                int track2_idx = trackData.LastIndexOf("=");
-                if (track2_idx > -1)
-                {
-                    return trackData.Substring(track2_idx + 3, 2) + trackData.Substring(track2_idx + 1, 2);
-                }
-                int track1_idx = trackData.LastIndexOf('^');
-                if (track1_idx <= -1)
-                {
-                    return "";
-                }
-                return trackData.Substring(track1_idx + 3, 2) + trackData.Substring(track1_idx + 1, 2);
+                return GetExpFromTrackDataMMYY(trackData);
             }
 
             public static string GetExpFromTrackDataYYMM(string trackData)
